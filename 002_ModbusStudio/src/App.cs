@@ -3,9 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using ModbusStudio.Diagnostics;
-using ModbusStudio.Support;
-using ModbusStudio.VirtualPort;
 
 namespace ModbusStudio;
 public partial class App : Application
@@ -39,7 +36,7 @@ public partial class App : Application
         }
         // Test runs never persist a language choice.
         if (!e.Args.Any(a => a is "--ui-test" or "--screenshot" or "--update-ui-test") && e.Args.Contains("--language"))
-            Localizer.SetLanguage(Localizer.Language, persist: true);
+            Localizer.SetLanguage(Localizer.Language, save: true);
         base.OnStartup(e);
         DispatcherUnhandledException += (_, args) =>
         {

@@ -42,8 +42,8 @@ public static class Dependencies {
     if(status.Family==BridgeFamily.Ftdi)return await InstallFtdi(owner);
     string vendor=BridgeDevices.VendorName(status.Family);
     string downloads=status.Family switch{
-      BridgeFamily.CH340=>"https://www.wch-ic.com/downloads/CH341SER_ZIP.html",
-      BridgeFamily.Silicon=>"https://www.silabs.com/software-and-tools/usb-to-uart-bridge-vcp-drivers",
+      BridgeFamily.Wch=>"https://www.wch-ic.com/downloads/CH341SER_ZIP.html",
+      BridgeFamily.SiliconLabs=>"https://www.silabs.com/software-and-tools/usb-to-uart-bridge-vcp-drivers",
       BridgeFamily.Prolific=>"https://www.prolific.com.tw/",
       _=>"your adapter manufacturer's official website"};
     string prompt=status.Message+$"\n\nDo you consent to installing its official Windows driver package? Select the .inf file from a package downloaded and extracted from:\n{downloads}\n\nThe Windows driver catalog must have a trusted signature. Windows PnPUtil will verify the package and request administrator permission. Declining stops driver setup.";

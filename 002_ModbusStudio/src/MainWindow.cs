@@ -39,11 +39,20 @@ public partial class MainWindow : WpfWindow
             new UpdateProduct("modrelix", "Modrelix", "1.6.0", "{3CB050DF-D89E-4520-A063-088A084FF94A}",
                 () => (client is null || demo) && !busy && polling is null && scanning is null),
             diagnostics);
+        updateController = controller;
         var test = Array.IndexOf(arguments, "--update-ui-test");
         // The scenario path is the argument right after the switch; without one, no test is
         // scheduled.
         if (test >= 0 && test + 1 < arguments.Length)
             Loaded += async (_, _) => await UpdateUiTest.RunAsync(this, controller, arguments[test + 1]);
+    }
+    UpdateController? updateController;
+    /// <summary>
+    /// The header's update button; the controller exists once InitializeUpdater has run.
+    /// </summary>
+    void Updates_Click(object sender, RoutedEventArgs e)
+    {
+        if (updateController is not null) new UpdateDialog(this, updateController).ShowDialog();
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Sockets;
 using Modbus.Core;
-using ObleVo.Update.Wpf;
 using ModbusStudio.Security;
 
 namespace ModbusStudio;

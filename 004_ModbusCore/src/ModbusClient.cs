@@ -40,7 +40,7 @@ public sealed class ModbusClient : IDisposable
             }
     }
 
-    public void Write(int unit, int fc, int address, ushort[] values, CancellationToken token)
+    public void Write(int unit, int fc, int address, ushort[] values, CancellationToken token = default)
     {
         var request = Protocol.Write(unit, fc, address, values, wire.IsTcp);
         Protocol.ValidateWrite(request, Exchange(request, token));

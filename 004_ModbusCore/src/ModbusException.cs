@@ -6,6 +6,9 @@ public class ModbusException : Exception
     /// <summary>The raw exception code (0x01–0x0B).</summary>
     public byte Code { get; }
 
+    /// <summary>Builds the message from the code, for example "Modbus exception 02: illegal data address."</summary>
+    public ModbusException(byte code) : base($"Modbus exception {code:X2}: {Description(code)}.") => Code = code;
+
     /// <summary>
     /// Codes 0x07 and 0x09 and anything outside the table fall back to the generic text.
     /// </summary>

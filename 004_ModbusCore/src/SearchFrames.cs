@@ -4,7 +4,7 @@ using System.Net.Sockets;
 namespace Modbus.Core;
 
 /// <summary>One candidate working config from a port+baud search.</summary>
-public record DiscoveryResult(SerialSettings Settings, int Unit, string Exception);
+public record DiscoveryResult(SerialSettings Settings, int Unit, string? Exception);
 
 /// <summary>Progress of a port+baud search.</summary>
 public record DiscoveryProgress(int Completed, int Total, SerialSettings Settings, int Unit);
@@ -13,7 +13,7 @@ public record DiscoveryProgress(int Completed, int Total, SerialSettings Setting
 public record DiscoveryPlan(
     IReadOnlyList<PortInfo> Ports,
     IReadOnlyList<int> Bauds,
-    IReadOnlyList<(string Frame, string Parity)> Frames,
+    IReadOnlyList<(string Parity, string Stop)> Frames,
     int FirstUnit,
     int LastUnit,
     int PreferredUnit,

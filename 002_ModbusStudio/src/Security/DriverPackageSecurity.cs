@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
+using Modbus.Core;
 
 namespace ModbusStudio.Security;
 
