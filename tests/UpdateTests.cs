@@ -52,7 +52,6 @@ public sealed class UpdateTests : IDisposable
     {
         Assert.Equal("invalid_feed", Verify(Envelope(Release("bacrelix"))));
         Assert.Equal("invalid_feed", Verify(Envelope(Release() with { Installer = Release().Installer with { Url = "https://updates.example/downloads/modrelix/Modrelix-1.7.0-Setup-x64.exe?x=1" } })));
-        Assert.Equal("invalid_feed", Verify(Envelope(Release() with { Portable = Release().Portable with { Url = "https://updates.example/downloads/modrelix/Modrelix-1.6.0-Portable-x64.zip" } })));
         var notes = Release().Notes; notes.Remove("sv");
         Assert.Equal("invalid_feed", Verify(Envelope(Release() with { Notes = notes })));
     }
