@@ -203,6 +203,33 @@ public class ModbusTcpTests
         using var client = Connect(responder);
         Assert.Contains("transaction ID", Assert.Throws<IOException>(() => client.Read(1, 3, 0, 1, default)).Message);
     }
+
+    [Fact]
+    public async Task DisposeDuringReconnectClosesTheLateSocket()
+    {
+        // With backlog 0, one connection that is not accepted fills the queue, so the wire's
+        // reconnect waits for a SYN retry until the test accepts it.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(0);
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var wire = new TcpWire(new TcpSettings { Host = "127.0.0.1", Port = port, Timeout = 500, ConnectTimeout = 5000 });
+            var request = Protocol.Read(1, 3, 0, 1, true);
+            (await listener.AcceptTcpClientAsync()).Dispose();
+            Assert.ThrowsAny<IOException>(() => wire.Exchange(request, default));
+            using var filler = new TcpClient();
+            await filler.ConnectAsync(IPAddress.Loopback, port);
+            var exchange = Task.Factory.StartNew(() => wire.Exchange(request, default), TaskCreationOptions.LongRunning);
+            await Task.Delay(300);
+            wire.Dispose();
+            using var queued = await listener.AcceptTcpClientAsync();
+            using var late = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            await Assert.ThrowsAsync<ObjectDisposedException>(() => exchange);
+            Assert.Equal(0, await late.GetStream().ReadAsync(new byte[1]));
+        }
+        finally { listener.Stop(); }
+    }
 }
 
 public class ProtocolTests

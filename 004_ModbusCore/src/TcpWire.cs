@@ -33,6 +33,8 @@ public sealed class TcpWire : ITrafficWire
     /// single pending transaction ID.
     /// </summary>
     private readonly SemaphoreSlim exchangeLock = new(1, 1);
+    /// <summary>Guards <see cref="connection"/> and <see cref="disposed"/> against a Dispose from another thread.</summary>
+    private readonly Lock connectionLock = new();
     private TcpClient? connection;
     private bool disposed;
     private ushort transaction;
@@ -57,7 +59,7 @@ public sealed class TcpWire : ITrafficWire
         var client = new TcpClient { NoDelay = true };
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(token);
         attempt.CancelAfter(settings.ConnectTimeout);
-        try { client.ConnectAsync(settings.Host.Trim(), settings.Port, attempt.Token).AsTask().GetAwaiter().GetResult(); connection = client; }
+        try { client.ConnectAsync(settings.Host.Trim(), settings.Port, attempt.Token).AsTask().GetAwaiter().GetResult(); lock (connectionLock) { ObjectDisposedException.ThrowIf(disposed, this); connection = client; } }
         catch (OperationCanceledException) when (!token.IsCancellationRequested) { client.Dispose(); throw new TimeoutException("TCP connection timed out. Check the IP address, port and network route."); }
         catch (SocketException error) { client.Dispose(); throw new IOException("TCP connection failed: " + error.Message, error); }
         catch { client.Dispose(); throw; }
@@ -80,7 +82,7 @@ public sealed class TcpWire : ITrafficWire
         operation.CancelAfter(settings.Timeout);
         try
         {
-            NetworkStream stream = connection!.GetStream();
+            NetworkStream stream = (connection ?? throw new ObjectDisposedException(nameof(TcpWire))).GetStream();
             // The transaction counter wraps from 65535 to 0, which is fine for matching one
             // request at a time.
             ushort id = ++transaction;
@@ -153,8 +155,8 @@ public sealed class TcpWire : ITrafficWire
 
     public void Dispose()
     {
-        // Dispose does not take the exchange lock.
-        disposed = true;
-        CloseConnection();
+        // Dispose does not take the exchange lock; the connection lock keeps a connect that
+        // finishes afterwards from storing its socket.
+        lock (connectionLock) { disposed = true; CloseConnection(); }
     }
 }
