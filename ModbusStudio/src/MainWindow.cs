@@ -296,7 +296,7 @@ public partial class MainWindow : WpfWindow
                     {
                         Localizer.SetLanguage(language, false);
                         Require(LanguageBox.SelectedValue?.ToString() == language && LanguageBox.SelectedItem?.ToString() == Localizer.Languages.First(candidate => candidate.Code == language).NativeName, "Native language selector failed: " + language);
-                        Require(ReadButton.Content?.ToString() == Localizer.TranslateText("Read once") && Tabs.Items[0] is TabItem statusTab && statusTab.Header?.ToString() == Localizer.TranslateText("Registers"), "Runtime static resources failed: " + language);
+                        Require(ReadButton.Content?.ToString() == Localizer.TranslateText("Read once") && Tabs.Items[0] is TabItem firstTab && firstTab.Header?.ToString() == Localizer.TranslateText("Registers"), "Runtime static resources failed: " + language);
                         Require(RegisterGrid.Columns[0].Header?.ToString() == Localizer.TranslateText("Address") && RegisterGrid.Columns[2].Header?.ToString() == Localizer.TranslateText("Value"), "Runtime grid headers failed: " + language);
                         Require(ConnectButton.Content?.ToString() == Localizer.TranslateText("Connect TCP") && ReadFunction.Items[0]?.ToString() == Localizer.TranslateText("03 · Holding registers") && ReadFc() == 3, "Runtime dynamic labels failed: " + language);
                         Require(GetTcp().Host == "127.0.0.1" && UnitBox.Text == "255" && ParityBox.SelectedValue?.ToString() == "Even" && HandshakeBox.SelectedValue?.ToString() == "None", "Language switch modified protocol settings: " + language);
@@ -580,7 +580,7 @@ public partial class MainWindow : WpfWindow
     void AttachTrace()
     {
         if (client is not null)
-            client.Trace += (direction, bytes) => Dispatcher.BeginInvoke(new Action(() => AddLog(direction, Convert.ToHexString(bytes).ReplaceByPairs())));
+            client.Trace += (direction, bytes) => Dispatcher.BeginInvoke(new Action(() => AddLog(direction, Convert.ToHexString(bytes).SplitIntoPairs())));
     }
     void Disconnect()
     {
@@ -844,7 +844,7 @@ public partial class MainWindow : WpfWindow
             var plan = new DiscoveryPlan(candidates, bauds, framings, from, to, currentUnit, fc, address, baseline with { Timeout = timeout });
             var found = await Task.Run(() => ModbusDiscovery.FindFirst(plan, wireFactory, token,
                 p => ((IProgress<(int, string)>)progress).Report((p.Completed, $"{p.Completed}/{p.Total} · {p.Settings.Port} · {p.Settings.Baud} / {p.Settings.Parity}/{p.Settings.StopBits} · ID {p.Unit}")),
-                (dir, data) => Dispatcher.BeginInvoke(new Action(() => AddLog("SCAN " + dir, Convert.ToHexString(data).ReplaceByPairs()))),
+                (dir, data) => Dispatcher.BeginInvoke(new Action(() => AddLog("SCAN " + dir, Convert.ToHexString(data).SplitIntoPairs()))),
                 message => Dispatcher.BeginInvoke(new Action(() => AddLog("SCAN", message)))), token);
             if (found is not null)
             {

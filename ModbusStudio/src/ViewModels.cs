@@ -42,6 +42,6 @@ static class HexExtensions
     /// Splits a hex string into space-separated byte pairs, e.g. "0A1B2C" becomes "0A 1B 2C"; an
     /// odd trailing character is dropped.
     /// </summary>
-    public static string ReplaceByPairs(this string value)
+    public static string SplitIntoPairs(this string value)
         => string.Join(" ", Enumerable.Range(0, value.Length / 2).Select(i => value.Substring(i * 2, 2)));
 }

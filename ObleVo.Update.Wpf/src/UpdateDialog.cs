@@ -251,11 +251,11 @@ namespace ObleVo.Updates
                 var version = controller.Product.Version.Split('.')[0] + "." + controller.Product.Version.Split('.')[1] + ".99";
                 var prefix = "https://vendor.example/downloads/" + controller.Product.Slug + "/" + controller.Product.Name + "-" + version;
                 controller.TestRelease(new UpdateRelease(1, controller.Product.Slug, version, "win-x64", DateTimeOffset.UtcNow, UpdateRules.Languages.ToDictionary(x => x, _ => "DEMO · release notes"), new UpdatePackage(prefix + "-Setup-x64.exe", 100, new string('A', 64), false), new UpdatePackage(prefix + "-Portable-x64.zip", 100, new string('B', 64), false)));
-                var dialog2 = new UpdateDialog(owner, controller); dialog2.Show(); dialog2.UpdateLayout();
-                if (!dialog2.TestButtonsDisabled) throw new Exception("Diagnostic installation/download not blocked");
+                var demoDialog = new UpdateDialog(owner, controller); demoDialog.Show(); demoDialog.UpdateLayout();
+                if (!demoDialog.TestButtonsDisabled) throw new Exception("Diagnostic installation/download not blocked");
                 // The prior language is restored only on success. A failure exits with code 12
                 // after writing the exception text to the path.
-                dialog2.Close(); UpdateText.Set(priorLanguage);
+                demoDialog.Close(); UpdateText.Set(priorLanguage);
                 // On success the result is written as JSON and the application exits with code 0.
                 await File.WriteAllTextAsync(path, JsonSerializer.Serialize(new { ok = true, opened, disabled = true, same = true, demo = true, cancel = true, destructive = 0 }));
                 Application.Current.Shutdown(0);
