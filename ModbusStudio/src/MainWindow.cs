@@ -749,7 +749,7 @@ public partial class MainWindow : WpfWindow
             var address = Protocol.Number(WriteAddress.Text);
             // Index → code: 0→FC06, 1→FC16, 2→FC05, 3→FC15.
             var fc = new[] { 6, 16, 5, 15 }[WriteFunction.SelectedIndex];
-            var parts = WriteValues.Text.Split((char[])[' ', '\t', '\r', '\n', ';', ','], StringSplitOptions.RemoveEmptyEntries);
+            var parts = WriteValues.Text.Split([' ', '\t', '\r', '\n', ';', ','], StringSplitOptions.RemoveEmptyEntries);
             // The checked cast makes values above 65535 fail instead of wrapping; negative input
             // fails the same way.
             var values = parts.Select(s => checked((ushort)Protocol.Number(s))).ToArray();
@@ -822,7 +822,7 @@ public partial class MainWindow : WpfWindow
             var fc = ScanFunction.SelectedIndex == 0 ? 3 : 4;
             // Unit IDs 1–247, first ≤ last, timeout 50–30000 ms.
             if (from is < 1 or > 247 || to is < 1 or > 247 || from > to || timeout is < 50 or > 30_000) throw new ArgumentException("Discovery IDs must be 1–247, first ≤ last, and timeout 50–30000 ms.");
-            var bauds = ScanBauds.Text.Split((char[])[',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).Select(Protocol.Number).Distinct().ToArray();
+            var bauds = ScanBauds.Text.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).Select(Protocol.Number).Distinct().ToArray();
             if (bauds.Length == 0 || bauds.Any(b => b is < 300 or > 6_000_000)) throw new ArgumentException("Enter at least one baud rate between 300 and 6000000.");
             var framings = ScanFraming.SelectedIndex == 0
                 ? new[] { (Parity: "Even", Stop: "One"), (Parity: "None", Stop: "Two"), (Parity: "None", Stop: "One"), (Parity: "Odd", Stop: "One") }

@@ -39,11 +39,10 @@ namespace ObleVo.Updates
             Owner = owner;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Width = 700;
-            var screenHeight = 780d;
             var area = SystemParameters.WorkArea;
             // The window is capped at 780 or the work area minus 24, whichever is smaller. A
             // 700-high work area gives 676.
-            Height = Math.Min(screenHeight, area.Height - 24);
+            Height = Math.Min(780, area.Height - 24);
             // The minimum height is not allowed to exceed the chosen height, or the window would
             // be forced past the work area.
             MinHeight = Math.Min(580, Height); MinWidth = 560;
