@@ -1,6 +1,3 @@
-using Modbus.Core;
-using System.Net.Sockets;
-
 namespace Modbus.Core;
 
 /// <summary>One candidate working config from a port+baud search.</summary>

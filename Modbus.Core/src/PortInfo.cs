@@ -1,5 +1,3 @@
-using System.IO.Ports;
-
 namespace Modbus.Core;
 
 public record PortInfo(string Port, string Name, string HardwareId)

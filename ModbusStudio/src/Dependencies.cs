@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
 using Modbus.Core;

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using Modbus.Core;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using WpfBrush = System.Windows.Media.Brush;

@@ -1,9 +1,4 @@
-using System.IO.Ports;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
 using Modbus.Core;
-using ModbusStudio.Security;
 
 namespace ModbusStudio;
 
