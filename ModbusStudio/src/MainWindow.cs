@@ -829,7 +829,7 @@ public partial class MainWindow : WpfWindow
             // The probe request is validated once, with the first ID, before any port is opened.
             Protocol.Read(from, fc, address, 1, false);
             // For example, 2 ports × 5 bauds × 4 framings × 247 IDs = 9880 requests. At 200 ms per
-            // request (+5), line 663 estimates 9880 × 205 / 1000 ≈ 2025 s.
+            // request (+5), the status below estimates 9880 × 205 / 1000 ≈ 2025 s.
             var total = candidates.Count * bauds.Length * framings.Length * (to - from + 1);
             // A non-numeric Unit ID falls back to 1. It is passed to the plan, next to the scanned
             // range.
